@@ -51,7 +51,7 @@ public partial class AboutPage : ContentPage
     {
         // Handle the label tap event here
         stkChangeIP.IsVisible = !stkChangeIP.IsVisible;
-        string ipaddr1 = Preferences.Default.Get("default_IPAddress", "203.0.113.10");
+        string ipaddr1 = Preferences.Default.Get("db_ip_address", "203.0.113.10");
         string[] ipParts = ipaddr1.Split('.');
         if (ipParts.Length == 4)
         {
@@ -65,7 +65,7 @@ public partial class AboutPage : ContentPage
     {
         string newIP = $"{txtNewIP1.Text}.{txtNewIP2.Text}.{txtNewIP3.Text}.{txtNewIP4.Text}";
 
-        string ogIP = Preferences.Default.Get("default_IPAddress", "203.0.113.10");
+        string ogIP = Preferences.Default.Get("db_ip_address", "203.0.113.10");
         Preferences.Default.Set("db_ip_address", newIP);
         if (!DBStuff.userRemoteLoggedIn)
         {

@@ -195,7 +195,7 @@ public partial class ActionPage : ContentPage
         await apuser.UpdateAccessAsync(localDeviceGuid, FileStuff.encryptString(localUserLoginID), FileStuff.encryptString(localPassword));
 
 
-        DBStuff.performingLocalReset = true;
+        DBStuff.performingLocalReset = false;
         return true;
     }
 

@@ -45,8 +45,7 @@ public partial class FileDataPage : ContentPage
             RoundsText.Text = "Rounds.txt not found.";
         }
 
-        //ipaddress is hard coded here
-        string IPAddress = Preferences.Default.Get("default_IPAddress", "203.0.113.10");
+        string IPAddress = Preferences.Default.Get("db_ip_address", "203.0.113.10");
         DBIPAddress.Text = IPAddress;
         //check for access
         DBStuff.testRemoteConnection();

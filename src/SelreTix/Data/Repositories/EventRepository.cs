@@ -2,7 +2,6 @@ using Dapper;
 using Microsoft.Data.Sqlite;
 using MySqlConnector;
 using SelreTix.Data.Models;
-using SelreTix.Data.Utilities;
 using StraightShot.Services;
 using System;
 using System.Collections.Generic;

@@ -16,8 +16,8 @@ namespace SelreTix.Data.Repositories
         }
 
         /// <summary>
-        /// Returns one row per recorded round, ordered by event name then round, with ring5
-        /// reported as missed and ring1 to ring4 under their own names.
+        /// Returns one row per recorded round, ordered by event name then round, with ring1
+        /// reported as missed and ring2 to ring5 as ring1 to ring4, as in the summary.
         /// </summary>
         public async Task<IReadOnlyList<EventStatRowData>> GetParticipantEventsDetailAsync(
             string userId,
@@ -29,11 +29,11 @@ namespace SelreTix.Data.Repositories
 		            ,ep.participant_fname as fname
 		            ,ep.participant_lname as lname    
 		            ,eed.shoot_round
-		            ,ring5 AS missed
-		            ,ring1
-		            ,ring2
-		            ,ring3
-		            ,ring4
+		            ,ring1 AS missed
+		            ,ring2 AS ring1
+		            ,ring3 AS ring2
+		            ,ring4 AS ring3
+		            ,ring5 AS ring4
 		            ,format(round_summary,2) as summary
 	            FROM events_detail eed
 	            INNER JOIN participants ep ON ep.pid = eed.pid
@@ -79,8 +79,8 @@ namespace SelreTix.Data.Repositories
             string pid,
             string filter = "")
         {
-            // Here the columns are shifted against the detail query: ring1 is reported as missed
-            // and ring2 to ring5 as ring1 to ring4.
+            // As in the detail query, ring1 is reported as missed and ring2 to ring5 as ring1 to
+            // ring4.
             const string sqlAll = @"
 	            SELECT evn.event_name
 		            ,max(par.participant_fname) as fname
