@@ -1,7 +1,7 @@
 // Stand-in for the phone: hosts StraightShot without a MAUI workload or a screen. It starts the app
 // as a MAUI platform would (MauiProgram.CreateMauiApp, a window, page handlers), shows the current
-// page as text and turns typed commands into taps, typing and picks. See shared HOST.md notes in
-// the README for the commands.
+// page as text and turns typed commands into taps, typing and picks. The README lists the
+// commands.
 using System.Collections;
 using System.Reflection;
 using Microcharts.Maui;
@@ -191,9 +191,11 @@ public static class Program
         var names = Names(CurrentPage());
         return elements.FirstOrDefault(e => names.TryGetValue(e, out var n) && n == target)
             ?? elements.FirstOrDefault(e => e.AutomationId == target)
-            ?? elements.FirstOrDefault(e => (e as Button)?.Text == target || (e as Label)?.Text == target)
+            ?? elements.FirstOrDefault(e => (e as Button)?.Text == target || (e as Label)?.Text == target || ImageFile(e) == target)
             ?? throw new InvalidOperationException($"no visible element '{target}' on this page");
     }
+
+    static string ImageFile(Element e) => ((e as Image)?.Source as FileImageSource)?.File;
 
     static string Describe(Element e, Dictionary<object, string> names = null)
     {
@@ -206,6 +208,7 @@ public static class Program
             Entry en => $"Entry{id}: {en.Text}{off}",
             Button b => $"Button{id}: {b.Text}{off}",
             ImageButton => $"ImageButton{id}{off}",
+            Image => $"Image{id}: {ImageFile(e)}",
             CheckBox c => $"CheckBox{id}: {(c.IsChecked ? "[x]" : "[ ]")}{off}",
             Picker p => $"Picker{id}: {(p.SelectedIndex >= 0 && p.SelectedIndex < p.Items.Count ? p.Items[p.SelectedIndex] : "(none)")} [{string.Join(" | ", p.Items)}]{off}",
             CollectionView cv => $"CollectionView{id}:" + string.Concat((cv.ItemsSource ?? Array.Empty<object>()).Cast<object>()

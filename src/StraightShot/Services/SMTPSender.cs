@@ -32,8 +32,8 @@ namespace StraightShot.Services
             var fromAddress = "information@mailer.example";
             var mail = new MailMessage(fromAddress, toAddress, subject, body);
             mail.IsBodyHtml = true;
-            var smtp = new System.Net.Mail.SmtpClient("smtp.mailgun.org", 587);
-            smtp.EnableSsl = true;
+            var smtp = new System.Net.Mail.SmtpClient(Preferences.Default.Get("smtp_host", "smtp.mailgun.org"), Preferences.Default.Get("smtp_port", 587));
+            smtp.EnableSsl = Preferences.Default.Get("smtp_ssl", true);
             smtp.UseDefaultCredentials = false;
             smtp.Credentials = new NetworkCredential(fromAddress, "EMAIL_PASSWORD");
             try
