@@ -176,11 +176,11 @@ public partial class ParticipantsPage
         // Rows are numbered from 1 so the AutomationId suffixes are 1-based. Grid rows take
         // partRow - 1 because grid rows are zero-based.
         int partRow = 1;
-        grdListInformation.Children.Clear();
-        grdListInformation.RowDefinitions.Clear();
         // The argument 0 is passed as is to the remote query. The list holds both active and
         // inactive participants, and inactive ones are shown disabled.
         allParcips = await DBStuff.getAllparticipants(0);
+        grdListInformation.Children.Clear();
+        grdListInformation.RowDefinitions.Clear();
         //add an event handler topocess label pressed
         TapGestureRecognizer tapGestureRecognizer = new TapGestureRecognizer();
         // Assign the event handler to the gesture recognizer
