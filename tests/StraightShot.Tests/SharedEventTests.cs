@@ -72,7 +72,7 @@ public class SharedEventTests : IClassFixture<MailSink>
         var (output, name) = Create(a, b);
 
         Assert.Contains("Label lblTitle: Create a Shared Event", output);
-        Assert.Contains("Label label0: (owner)", output);
+        Assert.Matches($@"CheckBox check(\d+): \[x\]\s+Label label\1: {a.First} {a.Last}\s+Label label\1: \(owner\)", output);
         Assert.Matches($@"Label label\d+: {b.First} {b.Last}\s+Label label\d+:  \(remote\)", output);
         Assert.Contains("ALERT Invalid Event: At least two participants are rquired for a shared event.", output);
         Assert.Contains("ALERT Invalid Event: At least one remote participant is required for a shared event.", output);

@@ -167,7 +167,8 @@ BEGIN
     SELECT 'r', par.pid, par.user_id, par.participant_fname, par.participant_lname, par.create_date, app.user_login_id
     FROM participants par
     INNER JOIN app_users app ON app.user_id = par.user_id
-    WHERE par.user_id <> _user_id AND par.inactive = 2;
+    WHERE par.user_id <> _user_id AND par.inactive = 2
+    ORDER BY UserLoginId DESC, LastName, FirstName;
 END //
 
 -- ---------------- events and rounds ----------------
