@@ -2,7 +2,6 @@
 // as a MAUI platform would (MauiProgram.CreateMauiApp, a window, page handlers), shows the current
 // page as text and turns typed commands into taps, typing and picks. The README lists the
 // commands.
-using System.Collections;
 using System.Reflection;
 using Microcharts.Maui;
 using Microsoft.Extensions.DependencyInjection;

@@ -37,7 +37,9 @@ public class LocalJobTests
             "tap Add/Change/Delete", "Continue").Split("> show");
 
         Assert.Contains("Label lblFname1: Pat", shows[1]);
+        Assert.Contains("ALERT New participant: The participant Robin Zed has been added to the cloud", shows[1]);
         Assert.Contains("Label lblFname2: Robin", shows[2]);
+        Assert.Contains("Entry txtFirstName: \n", shows[2].Replace("\r", ""));
         Assert.Single(Regex.Matches(shows[2], "Label lblFname2"));
         Assert.Contains("Entry txtFirstName: Robin", shows[3]);
         Assert.Contains("Button btnProcess: Chg", shows[3]);

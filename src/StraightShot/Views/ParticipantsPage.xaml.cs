@@ -52,8 +52,8 @@ public partial class ParticipantsPage
         await DBStuff.insertParticipant(txtFirstName.Text, txtLastName.Text, 0);
         //get all participants and reload the duisplay
         await getAndSetParticipants();
-        reSetpage();
         await DisplayAlert("New participant", $"The participant {txtFirstName.Text} {txtLastName.Text} has been added to the cloud", "Continue");
+        reSetpage();
     }
     /// <summary>
     /// handler for deleting a participant
