@@ -20,6 +20,9 @@ public sealed class AppHost
 
     public AppHost(string data = null) => Data = data ?? NewFolder();
 
+    /// <summary>The database address the app starts with.</summary>
+    public string Address { get; init; } = "127.0.0.1";
+
     public static string NewFolder() => Directory.CreateTempSubdirectory("straightshot-").FullName;
 
     public static string Unique(string name) => $"{name}{Guid.NewGuid():N}"[..(name.Length + 8)];
@@ -43,7 +46,7 @@ public sealed class AppHost
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
-        foreach (var arg in new[] { Tool("HeadlessHost"), "--data", Data, "db_ip_address=127.0.0.1", "smtp_host=127.0.0.1",
+        foreach (var arg in new[] { Tool("HeadlessHost"), "--data", Data, $"db_ip_address={Address}", "smtp_host=127.0.0.1",
                      $"smtp_port={MailPort}", "smtp_ssl=false" })
             start.ArgumentList.Add(arg);
         using var process = Process.Start(start)!;

@@ -186,11 +186,16 @@ public class LocalJobTests
     public void Database_ip_fields_show_and_change_the_stored_address()
     {
         var app = Registered();
-        string[] shows = app.Run("tap lbldbIPAddress", "show", "type txtNewIP4 5", "tap btnChangeIP", "show").Split("> show");
-        Assert.Contains("Entry txtNewIP1: 127", shows[1]);
-        Assert.Contains("Entry txtNewIP2: 0", shows[1]);
-        Assert.Contains("Entry txtNewIP4: 1", shows[1]);
-        Assert.Contains("Label lblMessage: Database IP address changed to: 127.0.0.5", shows[2]);
-        Assert.Contains("\"db_ip_address\":\"127.0.0.5\"", app.ReadFile("preferences.json"));
+        string stored = "\"db_ip_address\":\"127.0.0.1\"";
+        string refused = AppHost.LastShow(app.Run("tap lbldbIPAddress", "type txtNewIP4 9", "tap btnChangeIP", "show"));
+        Assert.Contains("lblMessage: Invalid IP address format", refused);
+        Assert.Contains("lbldbIPAddress: 127.0.0.1 - selretix", refused);
+        Assert.Contains(stored, app.ReadFile("preferences.json"));
+
+        string changed = AppHost.LastShow(new AppHost(app.Data) { Address = "127.0.0.3" }.Run(
+            "tap lbldbIPAddress", "type txtNewIP4 1", "tap btnChangeIP", "show"));
+        Assert.Contains("lblMessage: Database IP address changed to: 127.0.0.1", changed);
+        Assert.Contains("lbldbIPAddress: 127.0.0.1 - selretix", changed);
+        Assert.Contains(stored, app.ReadFile("preferences.json"));
     }
 }

@@ -24,6 +24,7 @@ public class StartTests
         Assert.Contains("lblMessage: Invalid password", shows[2]);
         Assert.Contains("lblMessage: The login Id could not be found.", shows[3]);
         Assert.Contains("lblMessage: You are logged in to the Database and ready to go!", shows[4]);
+        Assert.Contains("Label lbldbIPAddress: 127.0.0.1 - selretix", shows[4]);
 
         string again = app.Run("show");
         Assert.Contains("Sam Archer, you are logged in to the local and remote Database and ready to go!", again);

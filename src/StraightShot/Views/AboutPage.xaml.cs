@@ -61,12 +61,13 @@ public partial class AboutPage : ContentPage
             txtNewIP4.Text = ipParts[3];
         }
     }
-    protected void btnChangeIP_OnClicked(object sender, EventArgs e)
+    protected async void btnChangeIP_OnClicked(object sender, EventArgs e)
     {
         string newIP = $"{txtNewIP1.Text}.{txtNewIP2.Text}.{txtNewIP3.Text}.{txtNewIP4.Text}";
 
         string ogIP = Preferences.Default.Get("db_ip_address", "203.0.113.10");
         Preferences.Default.Set("db_ip_address", newIP);
+        await DBStuff.testRemoteConnection();
         if (!DBStuff.userRemoteLoggedIn)
         {
             lblMessage.Text = "Invalid IP address format. Please enter a valid IP address.";
@@ -158,7 +159,7 @@ public partial class AboutPage : ContentPage
                 if (DBStuff.userLoggedIn && DBStuff.userRemoteLoggedIn)
                 {
                     lblMessage.Text = appUser.FirstName + " " + appUser.LastName + ", you are logged in to the local and remote Database and ready to go!";
-                    lbldbIPAddress.Text = "203.0.113.10 - selretix";
+                    lbldbIPAddress.Text = Preferences.Default.Get("db_ip_address", "203.0.113.10") + " - selretix";
                     lbldbIPAddress.IsVisible = true;
 
                 }
@@ -266,7 +267,7 @@ public partial class AboutPage : ContentPage
         }
 
         lblMessage.Text = "You are logged in to the Database and ready to go!";
-        lbldbIPAddress.Text = "192.168.0.218 - selretix";
+        lbldbIPAddress.Text = Preferences.Default.Get("db_ip_address", "203.0.113.10") + " - selretix";
         lbldbIPAddress.IsVisible = true;
         stkMainPanel.IsVisible = true;
 
