@@ -187,9 +187,12 @@ public class LocalJobTests
     {
         var app = Registered();
         string stored = "\"db_ip_address\":\"127.0.0.1\"";
-        string refused = AppHost.LastShow(app.Run("tap lbldbIPAddress", "type txtNewIP4 9", "tap btnChangeIP", "show"));
-        Assert.Contains("lblMessage: Invalid IP address format", refused);
-        Assert.Contains("lbldbIPAddress: 127.0.0.1 - selretix", refused);
+        string[] refused = app.Run("tap lbldbIPAddress", "type txtNewIP4 9", "tap btnChangeIP", "show",
+            "tab Actions", "tap ResetDB", "no", "tap FileData", "show").Split("> show");
+        Assert.Contains("lblMessage: Invalid IP address format", refused[1]);
+        Assert.Contains("lbldbIPAddress: 127.0.0.1 - selretix", refused[1]);
+        Assert.Contains("PROMPT Reset local data:", refused[1]);
+        Assert.Contains("Label DBIPAddress: App connected to remote database at ip address: 127.0.0.1", refused[2]);
         Assert.Contains(stored, app.ReadFile("preferences.json"));
 
         string changed = AppHost.LastShow(new AppHost(app.Data) { Address = "127.0.0.3" }.Run(

@@ -72,6 +72,7 @@ public partial class AboutPage : ContentPage
         {
             lblMessage.Text = "Invalid IP address format. Please enter a valid IP address.";
             Preferences.Default.Set("db_ip_address", ogIP);
+            await DBStuff.testRemoteConnection();
             return;
         }
         else
