@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text;
 using Microsoft.Data.Sqlite;
 using MySqlConnector;
 
@@ -38,7 +39,10 @@ public sealed class AppHost
         Path.Combine(Root, "stubs", project, "bin", Configuration, "net10.0", project + ".dll");
 
     /// <summary>Starts the app, types the lines (commands and alert answers), and returns what it printed.</summary>
-    public string Run(params string[] lines)
+    public string Run(params string[] lines) => Run(lines, null);
+
+    /// <summary>Like Run, but once the app has done the first lines, calls between before it types the rest.</summary>
+    public string Run(string[] lines, Action between, params string[] rest)
     {
         var start = new ProcessStartInfo("dotnet")
         {
@@ -50,14 +54,32 @@ public sealed class AppHost
                      $"smtp_port={MailPort}", "smtp_ssl=false" })
             start.ArgumentList.Add(arg);
         using var process = Process.Start(start)!;
-        var output = process.StandardOutput.ReadToEndAsync();
+        var output = new StringBuilder();
+        var reading = Task.Run(() =>
+        {
+            var buffer = new char[4096];
+            for (int n; (n = process.StandardOutput.Read(buffer, 0, buffer.Length)) > 0;)
+                lock (output) output.Append(buffer, 0, n);
+        });
         var errors = process.StandardError.ReadToEndAsync();
         foreach (var line in lines) process.StandardInput.WriteLine(line);
+        if (between != null)
+        {
+            // The host echoes a line once it has done the ones before it.
+            process.StandardInput.WriteLine("# between");
+            var wait = Stopwatch.StartNew();
+            while (!Printed(output).Contains("> # between") && !process.HasExited && wait.Elapsed.TotalSeconds < 120) Thread.Sleep(50);
+            between();
+            foreach (var line in rest) process.StandardInput.WriteLine(line);
+        }
         process.StandardInput.WriteLine("quit");
         process.StandardInput.Close();
-        if (!process.WaitForExit(120_000)) { process.Kill(true); throw new TimeoutException(output.Result); }
-        return output.Result + errors.Result;
+        if (!process.WaitForExit(120_000)) { process.Kill(true); throw new TimeoutException(Printed(output)); }
+        reading.Wait();
+        return Printed(output) + errors.Result;
     }
+
+    static string Printed(StringBuilder output) { lock (output) return output.ToString(); }
 
     /// <summary>What the last `show` printed, up to the next command.</summary>
     public static string LastShow(string output)

@@ -62,15 +62,18 @@ public class LocalJobTests
             "tab Actions", "tap NewEvent", "show",
             "pick pickEventTypes 1", "type GameDistance 20", "type numRounds 3", "show",
             "tap lblAddParcips", "show", "tap check0", "tap lblAddParcips", "tap btnEventAction", "Continue",
-            "tap lblAddParcips", "tap check0", "tap lblAddParcips", "tap btnEventAction", "show").Split("> show");
+            "tap lblAddParcips", "tap check0", "tap lblAddParcips", "type numArrows", "tap btnEventAction", "Continue",
+            "type numArrows 4", "tap btnEventAction", "show").Split("> show");
 
         Assert.Matches(@"Entry GameName: 7M-F-4-\d{4}-\d\d-\d\d \d\d:\d\d", shows[1]);
         Assert.Matches(@"Entry GameName: 20M-T-3-\d{4}-\d\d-\d\d \d\d:\d\d", shows[2]);
         Assert.Contains("CheckBox check0: [x]", shows[3]);
         Assert.Contains("Label label0: (owner)", shows[3]);
         Assert.Contains("ALERT Invalid Event: At least one participant is rquired for an event.", shows[3]);
+        Assert.Contains("ALERT Invalid Event: Distance, arrows and rounds must be whole numbers.", shows[3]);
         Assert.Contains("[EventDetails] Scoring", shows[4]);
         Assert.Matches(@"Label GameTitle: 20M-T-3-.* - 3 rounds", shows[4]);
+        Assert.Single(app.ReadFile("events.txt").Trim().Split('\n'));
     }
 
     [Fact]
@@ -128,6 +131,15 @@ public class LocalJobTests
         app.Run(OwnerGame);
         var saved = new[] { "events.txt", "participants.txt", "rounds.txt" }.ToDictionary(f => f, app.ReadFile);
 
+        // The server fails partway (a round cannot be mirrored): the game files stay for the next sync.
+        AppHost.Server("DROP PROCEDURE insertEventResults");
+        string failed;
+        try { failed = app.Run("tab Actions", "tap SyncData", "Yes", "Continue"); }
+        finally { AppHost.Shell("scripts/start-mariadb.sh"); }
+        Assert.Contains("ALERT Process Error: PROCEDURE selretix.insertEventResults does not exist", failed);
+        Assert.DoesNotContain("Process Complete", failed);
+        Assert.All(saved, file => Assert.Equal(file.Value, app.ReadFile(file.Key)));
+
         string output = app.Run("tab Actions", "tap SyncData", "Yes", "Continue");
         Assert.Contains("Events: 1\r\nParticipants: 1\r\nDetails: 2", output);
         Assert.False(app.Has("events.txt") || app.Has("participants.txt") || app.Has("rounds.txt"));
@@ -173,7 +185,7 @@ public class LocalJobTests
         Assert.Contains("DonutChart Missed = 20, Ring 1 = 0, Ring 2 = 0, Ring 3 = 40, Ring 4 = 40", shows[1]);
         Assert.Contains("DonutChart Missed = 1, Ring 1 = 0, Ring 2 = 0, Ring 3 = 2, Ring 4 = 2", shows[2]);
         Assert.Contains("LineChart 6.33", shows[3]);
-        Assert.Contains("LineChart 12.66", shows[4]);
+        Assert.Contains("LineChart 12.67 = ", shows[4]);
         Assert.Contains("OPEN " + Path.Combine(app.Data, "stats.html"), output);
         Assert.Contains("<h2>Participant Statistics - Details By Event</h2>", detail);
         Assert.Contains("<td>Pat Aaa</td><td>1-T1</td><td>1</td><td>0</td><td>0</td><td>0</td><td>2</td><td>6.67</td>", detail);

@@ -41,11 +41,15 @@ public class ServerTests
         string before = deviceOnServer();
 
         var second = new AppHost();
-        string[] shows = second.Run("type txtFirstName Tom", "type txtLastName Transfer", $"type txtSLoginId {login}", "type txtSPassword bad",
-            "tap btnSignUp", "Yes", "show", "type txtSPassword pw", "tap btnSignUp", "Yes",
-            $"type txtLoginId {login}", "type txtPassword pw", "tap Login", "show").Split("> show");
+        string[] fields = { "type txtFirstName Tom", "type txtLastName Transfer", $"type txtSLoginId {login}" };
+        string[] shows = second.Run(fields.Concat(new[] { "type txtSPassword bad", "tap btnSignUp", "Yes", "show" }).ToArray()).Split("> show");
         Assert.Contains("ALERT Register User: A user with this login id already exists.  Do you want to transfer user to this device? [Yes/No]", shows[0]);
         Assert.Contains("Sorry, the password entered does not match that of the user.", shows[1]);
+        Assert.Contains("Button btnSignUp: Register", shows[1]);
+
+        // A refused transfer leaves this device unregistered, so it can try again after a restart.
+        shows = second.Run(new[] { "show" }.Concat(fields).Concat(new[] { "type txtSPassword pw", "tap btnSignUp", "Yes",
+            $"type txtLoginId {login}", "type txtPassword pw", "tap Login", "show" }).ToArray()).Split("> show");
         Assert.Contains("Button btnSignUp: Register", shows[1]);
         Assert.Contains("You are logged in to the Database and ready to go!", shows[2]);
         Assert.NotEqual(before, deviceOnServer());
@@ -67,7 +71,7 @@ public class ServerTests
         app.Run("tab Actions", "tap ResetDB", "no");
         Assert.Equal(before, tables.Select(t => app.Local($"SELECT count(*) FROM {t}")).ToArray());
 
-        string output = app.Run("tab Actions", "tap ResetDB", "reset", "Continue", "tap Participants", "show",
+        string output = app.Run("tab Actions", "tap ResetDB", "pw", "Continue", "tap Participants", "show",
             "type txtFirstName Nia", "type txtLastName Zeta", "tap btnProcess", "Continue");
         Assert.Contains("ALERT Process Complete: All local data has been imported from the Cloud and local files reset", output);
         Assert.Equal(participantsBefore, AppHost.LastShow(output));
@@ -75,6 +79,19 @@ public class ServerTests
         Assert.Equal(1, app.Local("SELECT count(*) FROM events_detail WHERE ring2 = 1 AND ring5 = 1"));
         Assert.Equal(1L, AppHost.Server("SELECT count(*) FROM participants WHERE user_id = @u AND participant_fname = 'Nia'", ("@u", app.UserId)));
         Assert.Contains("Rex Reset, you are logged in to the local and remote Database and ready to go!", app.Run("show"));
+
+        // A user registered while the server was out of reach is on this device alone: nothing is erased.
+        var offline = new AppHost { Address = "127.0.0.3" };
+        offline.Register("Ola", "Local", Login("loc"), "pw");
+        var online = new AppHost(offline.Data);
+        Assert.Contains("ALERT Database reset: The user could not be read from the cloud, so local data was not reset.",
+            online.Run("tab Actions", "tap ResetDB", "pw", "Continue"));
+        Assert.Equal(new[] { 1L, 1L }, new[] { "app_users", "participants" }.Select(t => online.Local($"SELECT count(*) FROM {t}")).ToArray());
+
+        // A stored login that neither database knows asks for a login again.
+        File.Delete(Path.Combine(online.Data, "selretix.db"));
+        Assert.Contains("Label lblMessage: Enter Login Id and password, then tap Go", online.Run("show"));
+        Assert.False(online.Has("userlogin.txt"));
     }
 }
 

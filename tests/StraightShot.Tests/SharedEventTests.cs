@@ -89,6 +89,12 @@ public class SharedEventTests : IClassFixture<MailSink>
         Assert.Contains($"{a.First} {a.Last} has invited you to play the shared event <strong>{name}</strong>", body);
         Assert.Contains("<td>7 M - Meters</td>", body);
         Assert.DoesNotContain("{{", body);
+
+        // The event is gone from the server by the time B builds it.
+        string gone = b.App.Run(new[] { "tab Actions", "tap ShareEvent", $"pick SharedEventsCollection {name}" },
+            () => AppHost.Server("DELETE FROM shared_events WHERE shared_eid = @i", ("@i", id)), "tap btnBuildNewLocalEvent", "OK", "show");
+        Assert.Contains("ALERT Shared Event: This shared event could not be loaded from the server.", gone);
+        Assert.Contains("[SharedEventsPage]", AppHost.LastShow(gone));
     }
 
     [Fact]

@@ -138,7 +138,7 @@ namespace StraightShot.Services
             if (user == null && userRemoteLoggedIn)
             {
                 AppUser remote = await repo.getAllAppUser(loginId);
-                if (remote.LoginId == loginId)
+                if (remote?.LoginId == loginId)
                     user = remote;
             }
             return user;

@@ -30,9 +30,9 @@ namespace StraightShot.Services
         public static async Task sendEmail(string toAddress, string subject, string body)
         {
             var fromAddress = "information@mailer.example";
-            var mail = new MailMessage(fromAddress, toAddress, subject, body);
+            using var mail = new MailMessage(fromAddress, toAddress, subject, body);
             mail.IsBodyHtml = true;
-            var smtp = new System.Net.Mail.SmtpClient(Preferences.Default.Get("smtp_host", "smtp.mailgun.org"), Preferences.Default.Get("smtp_port", 587));
+            using var smtp = new System.Net.Mail.SmtpClient(Preferences.Default.Get("smtp_host", "smtp.mailgun.org"), Preferences.Default.Get("smtp_port", 587));
             smtp.EnableSsl = Preferences.Default.Get("smtp_ssl", true);
             smtp.UseDefaultCredentials = false;
             smtp.Credentials = new NetworkCredential(fromAddress, "EMAIL_PASSWORD");

@@ -154,6 +154,13 @@ public partial class AboutPage : ContentPage
                 // both the register and userLogin exists so display the main page.
                 FileStuff.LoggedInUserId = FileStuff.getUserId();
                 AppUser appUser = await DBStuff.selectAppUser(FileStuff.getUserLoginId());                
+                // A stored login that neither database knows is dropped, so the user logs in again.
+                if (appUser == null && DBStuff.userLoggedIn && DBStuff.userRemoteLoggedIn)
+                {
+                    FileStuff.deleteUserFile();
+                    checkLoginStatus();
+                    return;
+                }
 
                 
 
@@ -202,6 +209,8 @@ public partial class AboutPage : ContentPage
             {
                 if (lclUser.Password != txtSPassword.Text)
                 {
+                    // A refused transfer leaves the device unregistered, as it was.
+                    FileStuff.deleteDeviceGuidFile();
                     return;
                 }
                 await DBStuff.changeAppUserDevice(lclUser.UserId, newguid);
@@ -209,6 +218,7 @@ public partial class AboutPage : ContentPage
             }
             else
             {
+                FileStuff.deleteDeviceGuidFile();
                 return;
             }
         }

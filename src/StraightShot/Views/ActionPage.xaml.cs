@@ -93,7 +93,7 @@ public partial class ActionPage : ContentPage
                 // A null result means the prompt was cancelled.
                 if (result == null)
                     return;
-                if (result.ToLower() != "reset")
+                if (result != FileStuff.getUserPassword())
                     return;
                 if (!(await resetLocalDB()))
                     return;
@@ -138,6 +138,12 @@ public partial class ActionPage : ContentPage
         if (lclUser != null)
         {
             OldUserID = lclUser.UserId;
+        }
+        else
+        {
+            // Nothing is erased when the user cannot be read from the cloud.
+            await DisplayAlert("Database reset", "The user could not be read from the cloud, so local data was not reset.", "Continue");
+            return false;
         }
         string lclDBArchivepath = FileSystem.Current.AppDataDirectory;
         string filename = System.IO.Path.Combine(lclDBArchivepath, "selretix.db");
@@ -219,19 +225,22 @@ public partial class ActionPage : ContentPage
                 if (await DisplayAlert("Syncing Data", result, "Yes", "No"))
                 {
                     await syncLocalData();
-                    // Local game files are deleted after syncLocalData returns. Because
-                    // syncLocalData catches its own exceptions, this also happens when the sync
-                    // stopped partway.
+                    // Local game files are deleted after syncLocalData returns. A sync that stopped
+                    // partway throws to the catch below, so the files stay for the next sync.
                     StraightShot.Services.FileStuff.removeLocalFiles();
+                }
+                else
+                {
+                    return;
                 }
             }
             else
             {
                 await DisplayAlert("Syncing Data", "The app is not connected to the local database at this time, please try again later", "Continue");
+                return;
             }
 
-            // The counts are fields, so if the sync was skipped or failed they show values from an
-            // earlier run, or zero.
+            // Reached only after a sync that ran to the end, so the counts are its own.
             await DisplayAlert("Process Complete", $"All local data has been sync'd with the Cloud and local files reset\r\nEvents: {eventCnt}\r\nParticipants: {parcipCnt}\r\nDetails: {detailsCnt}", "Continue");
             return;
         }
@@ -289,8 +298,8 @@ public partial class ActionPage : ContentPage
             foreach (EventData lclDetails in fDetails)
             {
                 // Every detail's eid and pid must match a key in the file events and participants.
-                // Otherwise Single throws, the catch below logs it, and the remaining details are
-                // skipped without updating the counts.
+                // Otherwise Single throws, the catch below logs it and passes it on, and the
+                // remaining details are skipped without updating the counts.
                 string eid = EventXref.Single(s => s.Key == lclDetails.eid).Value;
                 string pid = ParticipantsXref.Single(s => s.Key == lclDetails.pid).Value;
 
@@ -314,6 +323,7 @@ public partial class ActionPage : ContentPage
         catch (Exception exc)
         {
             Console.WriteLine(exc.ToString());
+            throw;
         }
 
     }

@@ -309,7 +309,7 @@ public partial class EventDetails : ContentPage
         double rndScore = Convert.ToInt32(eScr1.Text) + (Convert.ToInt32(eScr2.Text) * 2) + (Convert.ToInt32(eScr3.Text) * 3) + (Convert.ToInt32(eScr4.Text) * 4);
         rndScore = (rndScore - escr0) / (1 + (.05 * numTries));
 
-        var tmpSSc = new Label { Text = rndScore.ToString("##.#") };
+        var tmpSSc = new Label { Text = rndScore.ToString("0.#") };
         tmpSSc.BackgroundColor = Colors.DarkGreen;
         tmpSSc.Style = (Style)Application.Current.Resources["LargeBoldLabelBlack"];
 
@@ -416,7 +416,7 @@ public partial class EventDetails : ContentPage
             }
         }
 
-        var tmpSSc = new Label { Text = eventScore.ToString("##.#") };
+        var tmpSSc = new Label { Text = eventScore.ToString("0.#") };
         tmpSSc.BackgroundColor = Colors.DarkGreen;
         tmpSSc.Style = (Style)Application.Current.Resources["LargeBoldLabelBlack"];
 

@@ -37,7 +37,7 @@ public partial class FileDataPage : ContentPage
         string roundsFilePath = Path.Combine(FileSystem.AppDataDirectory, "rounds.txt");
         if (File.Exists(roundsFilePath))
         {
-            string content = new StreamReader(roundsFilePath).ReadToEnd();
+            string content = File.ReadAllText(roundsFilePath);
             RoundsText.Text = content;
         }
         else

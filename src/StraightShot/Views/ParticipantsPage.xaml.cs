@@ -133,6 +133,12 @@ public partial class ParticipantsPage
     private void ChkDelete_CheckedChanged(object sender, CheckedChangedEventArgs e)
     {
         CheckBox chkSender = (CheckBox)sender;
+        // Unchecking a box leaves delete mode.
+        if (!e.Value)
+        {
+            reSetpage();
+            return;
+        }
         // The AutomationId is the prefix plus the 1-based row number from getAndSetParticipants,
         // and only the digits are kept. For example, "chkDelete12" gives 12, which maps to
         // allParcips[11]. This depends on the prefix having no digits and on allParcips still
@@ -293,9 +299,8 @@ public partial class ParticipantsPage
     private void reSetpage()
     {
 
-        // Unchecking a box raises ChkDelete_CheckedChanged, which writes the entries and sets
-        // "Del". Clearing the checkboxes first lets the resets below overwrite those writes, so
-        // the page always ends in "Add" mode.
+        // Unchecking a box raises ChkDelete_CheckedChanged, which resets the page as well, so the
+        // page always ends in "Add" mode.
         foreach (var item in grdListInformation.Children)
         {
             //get a pointer to the check box

@@ -93,6 +93,12 @@ namespace StraightShot.Views
             // ShowDetails must have run for the current selection before this reads it.
             StaticHelper.shared_event_id = DetailsEventIdLabel.Text;
             Event? newEvent = await DBStuff.getSharedEvent(StaticHelper.shared_event_id);
+            // The event may be gone from the server, or the server out of reach.
+            if (newEvent?.SharedEid == null)
+            {
+                await DisplayAlert("Shared Event", "This shared event could not be loaded from the server.", "OK");
+                return;
+            }
             StaticHelper.SelectedParticipants = await DBStuff.getSharedEventParticipants(FileStuff.LoggedInUserId, StaticHelper.shared_event_id);
             StaticHelper.gameName = newEvent.EventName;
             StaticHelper.eid = newEvent.SharedEid;

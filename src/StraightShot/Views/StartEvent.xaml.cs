@@ -104,9 +104,8 @@ namespace StraightShot.Views
 
         /// <summary>
         /// Builds a name from distance, unit letter, event type id, rounds and time, e.g. 7, "M -
-        /// Meters", type 3, 4 rounds gives "7M-3-4-2024-05-01 02:30". The "hh" format is a 12-hour
-        /// clock with no AM/PM. Any failure, such as no event type selected yet, is swallowed and
-        /// leaves the name unchanged.
+        /// Meters", type 3, 4 rounds gives "7M-3-4-2024-05-01 14:30", on a 24-hour clock. Any
+        /// failure, such as no event type selected yet, is swallowed and leaves the name unchanged.
         /// </summary>
         void UpdateGameName()
         {
@@ -116,7 +115,7 @@ namespace StraightShot.Views
                 string dinstType = Units.SelectedItem.ToString().Substring(0, 1);
                 string targtype = "-" + selectedEventType.EventTypeId;
                 string numrnds = numRounds.Text;
-                string now = DateTime.Now.ToString("yyyy-MM-dd hh:mm");
+                string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm");
                 GameName.Text = $"{dist}{dinstType}{targtype}-{numrnds}-{now}";
 
                 FileStuff.insertLog(dist + " " + dinstType + " " + targtype + " " + numrnds + " " + now);
@@ -156,10 +155,15 @@ namespace StraightShot.Views
             }
 
 
+            if (!short.TryParse(GameDistance.Text, out _) || !short.TryParse(numArrows.Text, out _) || !int.TryParse(numRounds.Text, out _))
+            {
+                await DisplayAlert("Invalid Event", "Distance, arrows and rounds must be whole numbers.", "Continue");
+                return;
+            }
+
             if (StaticHelper.isSharedEvent)
             {
-                // Convert.ToInt32 and Convert.ToInt16 throw on blank or non-numeric entries, and
-                // this handler has no catch.
+                // The entries were checked above, so these conversions succeed.
                 int roundsToComplete = Convert.ToInt32(numRounds.Text);
                 var remotepar = selectedParcips.Where(s => s.PType == "r").FirstOrDefault();
 
@@ -230,10 +234,10 @@ namespace StraightShot.Views
 
                 var animationScale = new Microsoft.Maui.Controls.Animation(f => popuplayout.Scale = (double)f, 0.5, 1, Easing.SinInOut);
                 var animationOpacity = new Microsoft.Maui.Controls.Animation(f => popuplayout.Opacity = (double)f, 0.2, 1, Easing.SinInOut);
-                // Both animations run 350 ms after a 250 ms easing delay argument; scale goes 0.5
-                // to 1 and opacity 0.2 to 1 from the bottom-right anchor.
-                animationScale.Commit(popuplayout, "popupScaleAnimation", 350, 250, null, null, null);
-                animationOpacity.Commit(popuplayout, "popupFadeAnimation", 350, 250, null, null, null);
+                // Both animations run 350 ms at the default 16 ms frame rate; scale goes 0.5 to 1
+                // and opacity 0.2 to 1 from the bottom-right anchor.
+                animationScale.Commit(popuplayout, "popupScaleAnimation", 16, 350, null, null, null);
+                animationOpacity.Commit(popuplayout, "popupFadeAnimation", 16, 350, null, null, null);
             }
             else //FadeTo before hiding
             {

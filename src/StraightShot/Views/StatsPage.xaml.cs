@@ -477,13 +477,14 @@ public partial class StatsPage : ContentPage
             string outPath = Path.Combine(FileSystem.AppDataDirectory, "stats.html");
             File.WriteAllText(outPath, fullReport);
             // The file is handed to whatever app the platform chooses for text/html. Any failure
-            // here is logged only and no alert is shown.
+            // here is logged and passed on to LoadAsync's alert.
             await Launcher.OpenAsync(new OpenFileRequest("View stats", new ReadOnlyFile(outPath, "text/html")));
         }
         catch (Exception ex)
         {
             System.Console.WriteLine(ex.Message);
             FileStuff.insertLog(ex.ToString());
+            throw;
         }
     }
 
@@ -548,6 +549,7 @@ public partial class StatsPage : ContentPage
         {
             System.Console.WriteLine(ex.Message);
             FileStuff.insertLog(ex.ToString());
+            throw;
         }
     }
 

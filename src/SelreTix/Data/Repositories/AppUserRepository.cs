@@ -139,8 +139,8 @@ public class AppUserRepository: RepositoryBase
                 pwd = user.Password,
                 inactive = user.Inactive,
                 deviceguid = user.DeviceGuid, 
-                created = DateTime.Now,
-                lastAccessed = DateTime.Now
+                created = DateTime.UtcNow,
+                lastAccessed = DateTime.UtcNow
             }
         );
         if(DBStuff.userRemoteLoggedIn && !DBStuff.performingLocalReset)
@@ -301,7 +301,7 @@ public class AppUserRepository: RepositoryBase
         {
             FileStuff.insertLog("Failed to load pars: " + ex.ToString());
             Console.WriteLine(ex.Message);
-            return new AppUser();
+            return null;
         }
 
     }

@@ -285,8 +285,8 @@ namespace SelreTix.Data.Repositories
     {
       try
       {
-        // Remote load failures are swallowed inside getAllRemoteEventDetails and come back as an
-        // empty list, so this loop inserts nothing and the method still returns "okay".
+        // Remote load failures are logged inside getAllRemoteEventDetails and passed on, so the
+        // method returns their message.
         List<EventDetail> editems = await getAllRemoteEventDetails(OldUserID);
 
         // Each imported row goes through InsertAsync, so when the user is signed in and no local
@@ -494,7 +494,7 @@ namespace SelreTix.Data.Repositories
               commandType: System.Data.CommandType.StoredProcedure
           );
 
-          // Any failure below is logged and turned into an empty list instead of being thrown.
+          // Any failure below is logged and passed on.
           List<EventDetail> editems = result.AsList();
 
           FileStuff.insertLog("In DB EventDetails got list " + editems.Count.ToString());
@@ -505,7 +505,7 @@ namespace SelreTix.Data.Repositories
       {
         FileStuff.insertLog("Failed to load details: " + ex);
         Console.WriteLine(ex.Message);
-        return new List<EventDetail>();
+        throw;
       }
     }
   }

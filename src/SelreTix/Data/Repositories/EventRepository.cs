@@ -27,7 +27,7 @@ namespace SelreTix.Data.Repositories
 
         #endregion
 
-        public async Task<Event?> GetByIdAsync(int eid)
+        public async Task<Event?> GetByIdAsync(string eid)
         {
             using var Connection = CreateConnection();
             await Connection.OpenAsync();
@@ -147,9 +147,9 @@ namespace SelreTix.Data.Repositories
             if (DBStuff.userRemoteLoggedIn && !DBStuff.performingLocalReset)//Do event insertion only if log in but not performing a system reset
             {
                 EventRepository eventRepo = new EventRepository();
-                // The event is read back from the local store by the logged-in user and the event
-                // name, so the remote row takes the stored values rather than the ones passed in.
-                Event EventToAdd = await eventRepo.SelectEventModelAsync(FileStuff.LoggedInUserId, e.EventName);
+                // The event is read back from the local store by its Eid, so the remote row takes
+                // the stored values rather than the ones passed in.
+                Event EventToAdd = await eventRepo.GetByIdAsync(e.Eid);
                 using (MySqlConnection conn = new MySqlConnection(DBStuff.dbstuffConn))
                 {
                     MySqlCommand cmd = new MySqlCommand();
@@ -251,8 +251,7 @@ namespace SelreTix.Data.Repositories
         {
             try
             {
-                // getAllRemoteEvents yields an empty list on failure, so a server error ends up
-                // here as "okay" with nothing imported.
+                // getAllRemoteEvents passes a server error on, so it ends up here as its message.
                 List<Event> remote_Events = await getAllRemoteEvents(OldUserID);
                 foreach (Event ev in remote_Events)
                 {
@@ -489,7 +488,7 @@ namespace SelreTix.Data.Repositories
             {
                 FileStuff.insertLog("Failed to load pars: " + ex.ToString());
                 Console.WriteLine(ex.Message);
-                return new List<Event>();
+                throw;
             }
         }
         /// <summary>

@@ -207,6 +207,18 @@ namespace SelreTix.Data.Repositories
                         {
                             if (reader == null)
                                 return null;
+
+                            while (await reader.ReadAsync())
+                                rtnParticipants.Add(new Participant
+                                {
+                                    PType = reader.GetString(0),
+                                    Pid = reader.GetString(1),
+                                    UserId = reader.GetString(2),
+                                    FirstName = reader.GetString(3),
+                                    LastName = reader.GetString(4),
+                                    CreateDate = reader.IsDBNull(5) ? null : DateTime.Parse(reader.GetString(5)),
+                                    UserLoginId = reader.GetString(6)
+                                });
                         }
                     }
                 }
@@ -405,9 +417,8 @@ namespace SelreTix.Data.Repositories
         /// <summary>
         /// Copies every active remote entry of OldUserID into the local database through
         /// InsertAsync. Each insert can also push the entry back to the remote side when the remote
-        /// flags allow it. getAllParticipants returns an empty list on failure, so a failed load
-        /// still returns "okay" with nothing imported. A failed insert stops the loop, keeps the
-        /// rows already written, and returns the exception message.
+        /// flags allow it. A failed load, or a failed insert, stops the loop, keeps the rows already
+        /// written, and returns the exception message.
         /// </summary>
         public async Task<string> importAllParticipants(string OldUserID)
         {
@@ -468,7 +479,7 @@ namespace SelreTix.Data.Repositories
 
         /// <summary>
         /// Dapper maps the procedure's columns to Participant by name. _inactive is always 0. On
-        /// failure it logs and returns an empty list, so callers cannot tell an error from no data.
+        /// failure it logs and passes the error on.
         /// </summary>
         private async Task<List<Participant>> getAllParticipants(string OldUserID)
         {
@@ -491,7 +502,7 @@ namespace SelreTix.Data.Repositories
             {
                 FileStuff.insertLog("Failed to load pars: " + ex);
                 Console.WriteLine(ex.Message);
-                return new List<Participant>();
+                throw;
             }
         }
 

@@ -34,7 +34,7 @@ namespace SelreTix.Data.Repositories
 		            ,ring3 AS ring2
 		            ,ring4 AS ring3
 		            ,ring5 AS ring4
-		            ,format(round_summary,2) as summary
+		            ,format('%.2f', round_summary) as summary
 	            FROM events_detail eed
 	            INNER JOIN participants ep ON ep.pid = eed.pid
 	            INNER JOIN events ee ON ee.eid = eed.eid
@@ -90,8 +90,8 @@ namespace SelreTix.Data.Repositories
 		            ,sum(envd.ring3) AS ring2
 		            ,sum(envd.ring4) AS ring3
 		            ,sum(envd.ring5) AS ring4
-		            ,format(sum(envd.round_summary),2) as summary
-                    ,format(avg(envd.round_summary),2) as AvgRound
+		            ,format('%.2f', sum(envd.round_summary)) as summary
+                    ,format('%.2f', avg(envd.round_summary)) as AvgRound
                     ,format(max(envd.round_summary),1) as MaxRound        
                     ,count(envd.shoot_round) as NumRounds
 	            FROM events_detail envd
