@@ -137,7 +137,7 @@ namespace StraightShot.Services
             AppUser user = await repo.GetByLoginIdAsync(loginId);
             if (user == null && userRemoteLoggedIn)
             {
-                AppUser remote = await repo.getAllAppUser(loginId);
+                AppUser remote = await repo.getRemoteAppUserByLogin(loginId);
                 if (remote?.LoginId == loginId)
                     user = remote;
             }
@@ -296,7 +296,7 @@ namespace StraightShot.Services
         public static async Task<List<Participant>> getSharedEventParticipants(string userId, string sharedEventId) =>
             await new ParticipantRepository().getSharedEventParticipants(userId, sharedEventId);
 
-        public static async Task insertShardEventDetails(string sharedEventId, Dictionary<string, roundScore> scores) =>
+        public static async Task insertSharedEventDetails(string sharedEventId, Dictionary<string, roundScore> scores) =>
             await new EventDetailRepository().insertSharedRounds(sharedEventId, scores);
 
         public static async Task<string> updateSharedEvent(string sharedEventId) =>

@@ -51,8 +51,8 @@ public partial class AboutPage : ContentPage
     {
         // Handle the label tap event here
         stkChangeIP.IsVisible = !stkChangeIP.IsVisible;
-        string ipaddr1 = Preferences.Default.Get("db_ip_address", "203.0.113.10");
-        string[] ipParts = ipaddr1.Split('.');
+        string dbIPAddress = Preferences.Default.Get("db_ip_address", "203.0.113.10");
+        string[] ipParts = dbIPAddress.Split('.');
         if (ipParts.Length == 4)
         {
             txtNewIP1.Text = ipParts[0];

@@ -134,7 +134,7 @@ public partial class ActionPage : ContentPage
         AppUserRepository apuser = new AppUserRepository();
         // The stored user id is read before the database file is deleted, because every import
         // below is filtered by it.
-        AppUser lclUser = await apuser.getAllAppUser(localUserLoginID);
+        AppUser lclUser = await apuser.getRemoteAppUserByLogin(localUserLoginID);
         if (lclUser != null)
         {
             OldUserID = lclUser.UserId;

@@ -208,13 +208,13 @@ public partial class EventDetails : ContentPage
 
 
 
-                saveScoresToDB(compEventScores);
+                saveScoresToFile(compEventScores);
                 if (StaticHelper.isSharedEvent)
                 {
 
-                    await DBStuff.insertShardEventDetails(eid, compEventScores);
-                    var shretn = await DBStuff.updateSharedEvent(eid);
-                    if (shretn == "Done")
+                    await DBStuff.insertSharedEventDetails(eid, compEventScores);
+                    var sharedEventStatus = await DBStuff.updateSharedEvent(eid);
+                    if (sharedEventStatus == "Done")
                     {
                         var finalResults =
                                await DBStuff.GetFinalSharedEventResultsAsync(eid);
@@ -454,7 +454,7 @@ public partial class EventDetails : ContentPage
 
 
 
-    void saveScoresToDB(Dictionary<string, roundScore> saveScores)
+    void saveScoresToFile(Dictionary<string, roundScore> saveScores)
 
     {
         foreach (var p in compEventScores)

@@ -23,9 +23,9 @@ namespace StraightShot.Views
         protected override async void OnAppearing()
         {
             base.OnAppearing();
-            await SeedDummyData();
+            await LoadSharedEvents();
         }
-        private async Task SeedDummyData()
+        private async Task LoadSharedEvents()
         {
             List<SharedEventDisplay> dataEvents = await DBStuff.getSharedEvents();
 
@@ -61,7 +61,7 @@ namespace StraightShot.Views
                 await Navigation.PushAsync(new StartEvent());
                 // This reload is not awaited, so it starts as soon as StartEvent has been pushed,
                 // not after the user leaves that page; OnAppearing reloads again on return.
-                SeedDummyData();
+                LoadSharedEvents();
             }
         }
 

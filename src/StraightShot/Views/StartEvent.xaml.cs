@@ -112,13 +112,13 @@ namespace StraightShot.Views
             try
             {
                 string dist = GameDistance.Text;
-                string dinstType = Units.SelectedItem.ToString().Substring(0, 1);
+                string distUnit = Units.SelectedItem.ToString().Substring(0, 1);
                 string targtype = "-" + selectedEventType.EventTypeId;
                 string numrnds = numRounds.Text;
                 string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm");
-                GameName.Text = $"{dist}{dinstType}{targtype}-{numrnds}-{now}";
+                GameName.Text = $"{dist}{distUnit}{targtype}-{numrnds}-{now}";
 
-                FileStuff.insertLog(dist + " " + dinstType + " " + targtype + " " + numrnds + " " + now);
+                FileStuff.insertLog(dist + " " + distUnit + " " + targtype + " " + numrnds + " " + now);
                 FileStuff.insertLog(GameName.Text);
                 
 
@@ -315,17 +315,17 @@ namespace StraightShot.Views
             // The AutomationId was set to "check" plus the row index when the grid was built, so
             // stripping the prefix recovers the index into allParcips. This only holds while
             // allParcips is the same list that built the grid.
-            int cnt2 = Convert.ToInt32(check.AutomationId.ToString().Replace("check", "")); ;
+            int row = Convert.ToInt32(check.AutomationId.ToString().Replace("check", "")); ;
 
             if (check.IsChecked == true)
             {
-                selectedParcips.Add(allParcips[cnt2]);
+                selectedParcips.Add(allParcips[row]);
 
 
             }
             else
             {
-                var tmpParcip = allParcips[cnt2];
+                var tmpParcip = allParcips[row];
 
                 try
                 {

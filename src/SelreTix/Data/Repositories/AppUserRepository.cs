@@ -199,7 +199,7 @@ public class AppUserRepository: RepositoryBase
     {
         try
         {
-            AppUser newUser = await getAllAppUser(loginId);
+            AppUser newUser = await getRemoteAppUserByLogin(loginId);
             await InsertAsync(newUser);
 
         }
@@ -281,7 +281,7 @@ public class AppUserRepository: RepositoryBase
         await my.ExecuteAsync("changeAppUserDevice", variables, commandType: System.Data.CommandType.StoredProcedure);
     }
 
-    public async Task<AppUser> getAllAppUser(string loginid)
+    public async Task<AppUser> getRemoteAppUserByLogin(string loginid)
     {
         try
         {
@@ -293,9 +293,9 @@ public class AppUserRepository: RepositoryBase
 
 
 
-            AppUser lst = await my.QueryFirstAsync<AppUser>("selectAppUser", variables, commandType: System.Data.CommandType.StoredProcedure);
+            AppUser user = await my.QueryFirstAsync<AppUser>("selectAppUser", variables, commandType: System.Data.CommandType.StoredProcedure);
             FileStuff.insertLog("In DB App User got list ");
-            return lst;
+            return user;
         }
         catch (Exception ex)
         {
@@ -318,9 +318,9 @@ public class AppUserRepository: RepositoryBase
 
 
 
-            AppUser lst = await my.QueryFirstAsync<AppUser>("selectAppUserId", variables, commandType: System.Data.CommandType.StoredProcedure);
+            AppUser user = await my.QueryFirstAsync<AppUser>("selectAppUserId", variables, commandType: System.Data.CommandType.StoredProcedure);
             FileStuff.insertLog("In DB App User got list ");
-            return lst;
+            return user;
         }
         catch (Exception ex)
         {
