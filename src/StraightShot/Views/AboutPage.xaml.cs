@@ -180,7 +180,7 @@ public partial class AboutPage : ContentPage
 
 
                 stkMainPanel.IsVisible = true;
-                stkLoginPanel.IsVisible = false; ;
+                stkLoginPanel.IsVisible = false;
                 stkSigninLoginGrid.IsVisible = false;
                 stkRegisterLoginGrid.IsVisible = false;
             }

@@ -313,35 +313,35 @@ public partial class EventDetails : ContentPage
         tmpSSc.BackgroundColor = Colors.DarkGreen;
         tmpSSc.Style = (Style)Application.Current.Resources["LargeBoldLabelBlack"];
 
-        Grid compGrid = (Grid)scoreGrids[compIndx];
-        compGrid!.RowDefinitions.Add(new RowDefinition { Height = 40 });
+        Grid compGrid = scoreGrids[compIndx];
+        compGrid.RowDefinitions.Add(new RowDefinition { Height = 40 });
         Grid.SetRow(tmpRnd, (shootRound - 1));
         Grid.SetColumn(tmpRnd, 0);
-        compGrid!.Children.Add(tmpRnd);
+        compGrid.Children.Add(tmpRnd);
 
         Grid.SetRow(tmpSc0, (shootRound - 1));
         Grid.SetColumn(tmpSc0, 1);
-        compGrid!.Children.Add(tmpSc0);
+        compGrid.Children.Add(tmpSc0);
 
         Grid.SetRow(tmpSc1, (shootRound - 1));
         Grid.SetColumn(tmpSc1, 2);
-        compGrid!.Children.Add(tmpSc1);
+        compGrid.Children.Add(tmpSc1);
 
         Grid.SetRow(tmpSc2, (shootRound - 1));
         Grid.SetColumn(tmpSc2, 3);
-        compGrid!.Children.Add(tmpSc2);
+        compGrid.Children.Add(tmpSc2);
 
         Grid.SetRow(tmpSc3, (shootRound - 1));
         Grid.SetColumn(tmpSc3, 4);
-        compGrid!.Children.Add(tmpSc3);
+        compGrid.Children.Add(tmpSc3);
 
         Grid.SetRow(tmpSc4, (shootRound - 1));
         Grid.SetColumn(tmpSc4, 5);
-        compGrid!.Children.Add(tmpSc4);
+        compGrid.Children.Add(tmpSc4);
 
         Grid.SetRow(tmpSSc, (shootRound - 1));
         Grid.SetColumn(tmpSSc, 6);
-        compGrid!.Children.Add(tmpSSc);
+        compGrid.Children.Add(tmpSSc);
 
 
         //Save round score
@@ -420,35 +420,35 @@ public partial class EventDetails : ContentPage
         tmpSSc.BackgroundColor = Colors.DarkGreen;
         tmpSSc.Style = (Style)Application.Current.Resources["LargeBoldLabelBlack"];
 
-        Grid compGrid = (Grid)scoreGrids[parcipIndx];
-        compGrid!.RowDefinitions.Add(new RowDefinition { Height = 40 });
+        Grid compGrid = scoreGrids[parcipIndx];
+        compGrid.RowDefinitions.Add(new RowDefinition { Height = 40 });
         Grid.SetRow(tmpRnd, (shootRound - 1));
         Grid.SetColumn(tmpRnd, 0);
-        compGrid!.Children.Add(tmpRnd);
+        compGrid.Children.Add(tmpRnd);
 
         Grid.SetRow(tmpSc0, (shootRound - 1));
         Grid.SetColumn(tmpSc0, 1);
-        compGrid!.Children.Add(tmpSc0);
+        compGrid.Children.Add(tmpSc0);
 
         Grid.SetRow(tmpSc1, (shootRound - 1));
         Grid.SetColumn(tmpSc1, 2);
-        compGrid!.Children.Add(tmpSc1);
+        compGrid.Children.Add(tmpSc1);
 
         Grid.SetRow(tmpSc2, (shootRound - 1));
         Grid.SetColumn(tmpSc2, 3);
-        compGrid!.Children.Add(tmpSc2);
+        compGrid.Children.Add(tmpSc2);
 
         Grid.SetRow(tmpSc3, (shootRound - 1));
         Grid.SetColumn(tmpSc3, 4);
-        compGrid!.Children.Add(tmpSc3);
+        compGrid.Children.Add(tmpSc3);
 
         Grid.SetRow(tmpSc4, (shootRound - 1));
         Grid.SetColumn(tmpSc4, 5);
-        compGrid!.Children.Add(tmpSc4);
+        compGrid.Children.Add(tmpSc4);
 
         Grid.SetRow(tmpSSc, (shootRound - 1));
         Grid.SetColumn(tmpSSc, 6);
-        compGrid!.Children.Add(tmpSSc);
+        compGrid.Children.Add(tmpSSc);
 
     }
 

@@ -232,8 +232,8 @@ namespace StraightShot.Views
                 popuplayout.AnchorX = 1;
                 popuplayout.AnchorY = 1;
 
-                var animationScale = new Microsoft.Maui.Controls.Animation(f => popuplayout.Scale = (double)f, 0.5, 1, Easing.SinInOut);
-                var animationOpacity = new Microsoft.Maui.Controls.Animation(f => popuplayout.Opacity = (double)f, 0.2, 1, Easing.SinInOut);
+                var animationScale = new Microsoft.Maui.Controls.Animation(f => popuplayout.Scale = f, 0.5, 1, Easing.SinInOut);
+                var animationOpacity = new Microsoft.Maui.Controls.Animation(f => popuplayout.Opacity = f, 0.2, 1, Easing.SinInOut);
                 // Both animations run 350 ms at the default 16 ms frame rate; scale goes 0.5 to 1
                 // and opacity 0.2 to 1 from the bottom-right anchor.
                 animationScale.Commit(popuplayout, "popupScaleAnimation", 16, 350, null, null, null);
@@ -315,7 +315,7 @@ namespace StraightShot.Views
             // The AutomationId was set to "check" plus the row index when the grid was built, so
             // stripping the prefix recovers the index into allParcips. This only holds while
             // allParcips is the same list that built the grid.
-            int row = Convert.ToInt32(check.AutomationId.ToString().Replace("check", "")); ;
+            int row = Convert.ToInt32(check.AutomationId.Replace("check", ""));
 
             if (check.IsChecked == true)
             {

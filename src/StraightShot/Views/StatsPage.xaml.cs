@@ -300,31 +300,31 @@ public partial class StatsPage : ContentPage
 
         var entries = new[]
         {
-                new ChartEntry((float)stats.missing)
+                new ChartEntry(stats.missing)
                 {
                     Label = "Missed",
                     ValueLabel =  stats.missing.ToString(),
                     Color = SKColor.Parse("#fff"),
                 },
-                new ChartEntry((float)stats.black)
+                new ChartEntry(stats.black)
                 {
                     Label = "Ring 1",
                      ValueLabel =  stats.black.ToString(),
                    Color = SKColor.Parse("#000"),
                 },
-                new ChartEntry((float)stats.blue)
+                new ChartEntry(stats.blue)
                 {
                     Label = "Ring 2",
                      ValueLabel = stats.blue.ToString(),
                     Color = SKColor.Parse("#1c23a3"),         // blue-ish
                 },
-                new ChartEntry((float)stats.red)
+                new ChartEntry(stats.red)
                 {
                     Label = "Ring 3",
                      ValueLabel = stats.red.ToString(),
                     Color = SKColor.Parse("#d51703"),
                 },
-                new ChartEntry((float)stats.yellow)
+                new ChartEntry(stats.yellow)
                 {
                     Label = "Ring 4",
                      ValueLabel = stats.yellow.ToString(),

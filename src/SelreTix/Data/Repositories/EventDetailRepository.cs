@@ -40,25 +40,25 @@ namespace SelreTix.Data.Repositories
         Pid = reader.IsDBNull(pidIdx)? null : reader.GetString(pidIdx),
         ShootRound = reader.IsDBNull(roundIdx) ? null : reader.GetString(roundIdx),
         Ring1 = reader.IsDBNull(ring1Idx)
-                  ? (int?)null
+                  ? null
                   : reader.GetInt32(ring1Idx),
         Ring2 = reader.IsDBNull(ring2Idx)
-                  ? (int?)null
+                  ? null
                   : reader.GetInt32(ring2Idx),
         Ring3 = reader.IsDBNull(ring3Idx)
-                  ? (int?)null
+                  ? null
                   : reader.GetInt32(ring3Idx),
         Ring4 = reader.IsDBNull(ring4Idx)
-                  ? (int?)null
+                  ? null
                   : reader.GetInt32(ring4Idx),
         Ring5 = reader.IsDBNull(ring5Idx)
-                  ? (int?)null
+                  ? null
                   : reader.GetInt32(ring5Idx),
         RoundSummary = reader.IsDBNull(summaryIdx)
-                          ? (double?)null
+                          ? null
                           : reader.GetDouble(summaryIdx),
         DateCreated = reader.IsDBNull(createdIdx)
-                          ? (DateTime?)null
+                          ? null
                           : DateTime.Parse(reader.GetString(createdIdx))
       };
     }

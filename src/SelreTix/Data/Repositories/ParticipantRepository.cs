@@ -32,7 +32,7 @@ namespace SelreTix.Data.Repositories
                 FirstName = reader.GetString(reader.GetOrdinal("FirstName")),
                 LastName = reader.GetString(reader.GetOrdinal("LastName")),
                 HighScore = reader.IsDBNull(reader.GetOrdinal("HighScore")) ? null : reader.GetDouble(reader.GetOrdinal("HighScore")),
-                Inactive = reader.IsDBNull(reader.GetOrdinal("Inactive")) ? (int?)0 : reader.GetInt32(reader.GetOrdinal("Inactive")),
+                Inactive = reader.IsDBNull(reader.GetOrdinal("Inactive")) ? 0 : reader.GetInt32(reader.GetOrdinal("Inactive")),
                 CreateDate = reader.IsDBNull(reader.GetOrdinal("CreateDate"))
                     ? null
                     : DateTime.Parse(reader.GetString(reader.GetOrdinal("CreateDate"))),
@@ -57,7 +57,7 @@ namespace SelreTix.Data.Repositories
                 UserId = reader.GetString(reader.GetOrdinal("UserId")),
                 FirstName = reader.GetString(reader.GetOrdinal("FirstName")),
                 LastName = reader.GetString(reader.GetOrdinal("LastName")),
-                CreateDate = reader.IsDBNull(reader.GetOrdinal("CreateDate")) ? (DateTime?)null : Convert.ToDateTime(reader.GetDateTime(reader.GetOrdinal("CreateDate")).ToString()),
+                CreateDate = reader.IsDBNull(reader.GetOrdinal("CreateDate")) ? null : Convert.ToDateTime(reader.GetDateTime(reader.GetOrdinal("CreateDate")).ToString()),
                 UserLoginId = reader.GetString(reader.GetOrdinal("UserLoginId"))
             };
         }
