@@ -103,15 +103,14 @@ public partial class EventDetails : ContentPage
         {
             comp1 = new Grid { AutomationId = Indx.ToString() };
 
-            var _columnDefinitions = new ColumnDefinitionCollection();
+            var columnDefinitions = new ColumnDefinitionCollection();
             for (int cols = 0; cols <= 6; cols++)
             {
-                var _columnDefinition = new ColumnDefinition { Width = GridLength.Star };
-                _columnDefinitions.Add(_columnDefinition);
+                columnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
             }
 
 
-            comp1.ColumnDefinitions = _columnDefinitions;
+            comp1.ColumnDefinitions = columnDefinitions;
 
             comp1.IsVisible = true;
             this.compScoreGrids.Children.Add(new Label { Text = p.FirstName + " " + p.LastName, FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)) });

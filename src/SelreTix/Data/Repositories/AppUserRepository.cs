@@ -47,7 +47,6 @@ public class AppUserRepository: RepositoryBase
 
     public async Task<AppUser> GetByIdAsync(string userId)
     {
-        AppUser user = new AppUser();
         using var Connection = CreateConnection();
         await Connection.OpenAsync();
 
@@ -64,9 +63,7 @@ public class AppUserRepository: RepositoryBase
         if (!await reader.ReadAsync())
             return null;
 
-        user = Map(reader);
-
-        return user;
+        return Map(reader);
     }
 
     public async Task<AppUser> GetByLoginIdAsync(string loginId)

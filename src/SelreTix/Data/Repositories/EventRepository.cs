@@ -146,10 +146,9 @@ namespace SelreTix.Data.Repositories
             // the local row in place and the exception reaches the caller.
             if (DBStuff.userRemoteLoggedIn && !DBStuff.performingLocalReset)//Do event insertion only if log in but not performing a system reset
             {
-                EventRepository eventRepo = new EventRepository();
                 // The event is read back from the local store by its Eid, so the remote row takes
                 // the stored values rather than the ones passed in.
-                Event EventToAdd = await eventRepo.GetByIdAsync(e.Eid);
+                Event EventToAdd = await GetByIdAsync(e.Eid);
                 using (MySqlConnection conn = new MySqlConnection(DBStuff.dbstuffConn))
                 {
                     MySqlCommand cmd = new MySqlCommand();
@@ -447,7 +446,6 @@ namespace SelreTix.Data.Repositories
             // The invitee row id is a new GUID for each call, so repeating the call adds another
             // invitee row.
             string invitee_id = Guid.NewGuid().ToString();
-            string SharedInviteeId = DBStuff.generateRandomId();
             using (var my = new MySqlConnection(DBStuff.dbstuffConn))
             {
                 await my.OpenAsync();

@@ -56,7 +56,6 @@ namespace SelreTix.Data.Repositories
 
         public async Task<HtmlReportCode?> GetBySectionAsync(string htmlSection)
         {
-            HtmlReportCode? h = new HtmlReportCode();
             using var Connection = CreateConnection();
             await Connection.OpenAsync();
             using var cmd = Connection.CreateCommand();
@@ -72,8 +71,7 @@ namespace SelreTix.Data.Repositories
             // read is used.
             if (!await reader.ReadAsync()) return null;
 
-            h = Map(reader);
-            return h;
+            return Map(reader);
         }
     }
 }

@@ -67,9 +67,6 @@ namespace SelreTix.Data.Repositories
         // -------------------------------------------------------------
         public async Task<Participant> GetByIdAsync(string pid)
         {
-            // Returns null when no row matches, not this empty instance.
-            Participant rtnP = new Participant();
-
             using (var Connection = CreateConnection())
             {
                 await Connection.OpenAsync();
@@ -97,12 +94,10 @@ namespace SelreTix.Data.Repositories
                         if (!await reader.ReadAsync())
                             return null;
 
-                        rtnP = Map(reader);
+                        return Map(reader);
                     }
                 }
             }
-
-            return rtnP;
         }
 
         // -------------------------------------------------------------
@@ -428,7 +423,7 @@ namespace SelreTix.Data.Repositories
 
                 foreach(Participant p  in lParticipants)
                 {
-                    string newP = await InsertAsync(p);
+                    await InsertAsync(p);
                 }
 
             }
@@ -446,8 +441,6 @@ namespace SelreTix.Data.Repositories
         /// </summary>
         public async Task<string> GetIdByFullNameAsync(string userId, string firstName, string lastName)
         {
-            string rtn = "";
-
             using (var Connection = CreateConnection())
             {
                 await Connection.OpenAsync();
@@ -470,11 +463,9 @@ namespace SelreTix.Data.Repositories
                     if (result == null || result == DBNull.Value)
                         return null;
 
-                    rtn = (string)result;
+                    return (string)result;
                 }
             }
-
-            return rtn;
         }
 
         /// <summary>
