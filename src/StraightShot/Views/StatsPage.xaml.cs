@@ -38,7 +38,7 @@ public partial class StatsPage : ContentPage
             // bouncing back into the Picker.
             if (ReferenceEquals(_selectedParticipant, value)) return;
             _selectedParticipant = value;
-            OnPropertyChanged(nameof(SelectedParticipant));          // <-- same property name
+            OnPropertyChanged(nameof(SelectedParticipant));
         }
     }
     private Participant? _selectedParticipant;
@@ -146,7 +146,7 @@ public partial class StatsPage : ContentPage
             // bound ObservableCollection and the Picker, so it relies on resuming on the UI
             // thread.
             var pickParticipantsLst =
-                await Task.Run(() => DBStuff.getAllparticipants(0));      // <-- list of records
+                await Task.Run(() => DBStuff.getAllparticipants(0));
 
             FileStuff.insertLog("Processing list " + pickParticipantsLst.Count.ToString());
 
@@ -234,7 +234,6 @@ public partial class StatsPage : ContentPage
 
     private async Task AvgPctByRing()
     {
-            // 2) Show the chart and feed it real data (set actual numbers)
             GraphitGood.IsVisible = true;
             // The Pid and the raw filter text go straight to the query. The pct_* values are used
             // as percentages as returned, with "%" appended for display.
@@ -294,7 +293,6 @@ public partial class StatsPage : ContentPage
 
     private async Task TotCntByRing()
     {
-        // 2) Show the chart and feed it real data (set actual numbers)
         GraphitGood.IsVisible = true;
         TotalStatsSummary stats = await DBStuff.getParticipantTotalStatsSummary(SelectedParticipant.Pid,sqlFilter.Text);
 
@@ -345,7 +343,6 @@ public partial class StatsPage : ContentPage
 
     private async Task GraphItLineAVG()
     {
-        // 2) Show the chart and feed it real data (set actual numbers)
         GraphitGood.IsVisible = true;
         IReadOnlyList<EventStatRowData> allEvents = await DBStuff.getParticipantEventsSummary(SelectedParticipant.Pid,sqlFilter.Text);
         List<ChartEntry> EntryList = new List<ChartEntry>();
@@ -375,7 +372,7 @@ public partial class StatsPage : ContentPage
             BackgroundColor = SKColor.Parse("#a7cef0"),
             Entries = ChartEntryList,
             LabelTextSize = 40,
-            LineMode = LineMode.Spline,          // 👈 make it a line graph
+            LineMode = LineMode.Spline,
             LabelOrientation = Orientation.Horizontal, // optional
             MinValue = (float)minNum,
             MaxValue = (float)maxNum,
@@ -385,7 +382,6 @@ public partial class StatsPage : ContentPage
 
     private async Task GraphItLineTOT()
     {
-        // 2) Show the chart and feed it real data (set actual numbers)
         GraphitGood.IsVisible = true;
         IReadOnlyList<EventStatRowData> allEvents = await DBStuff.getParticipantEventsSummary(SelectedParticipant.Pid,sqlFilter.Text);
         List<ChartEntry> EntryList = new List<ChartEntry>();
@@ -412,7 +408,7 @@ public partial class StatsPage : ContentPage
             BackgroundColor = SKColor.Parse("#a7cef0"),
             Entries = ChartEntryList,
             LabelTextSize = 30,
-            LineMode = LineMode.Spline,          // 👈 make it a line graph
+            LineMode = LineMode.Spline,
             LabelOrientation = Orientation.Horizontal, // optional
             MinValue = (float)minNum,
             MaxValue = (float)maxNum,

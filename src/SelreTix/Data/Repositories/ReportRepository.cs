@@ -218,7 +218,6 @@ namespace SelreTix.Data.Repositories
                   AND d.pid = @Pid
             ";
 
-            // STEP 1 — Build SQL + parameters
             var sql = sqlBase;
 
             if (!string.IsNullOrWhiteSpace(filter))
@@ -231,7 +230,6 @@ namespace SelreTix.Data.Repositories
                 ORDER BY DATE(e.create_date) DESC;
             ";
 
-            // STEP 2 — Execute query
             using (var Connection = CreateConnection())
             {
                 await Connection.OpenAsync();
